@@ -127,7 +127,7 @@ internal class CoopSecureTransport
     static Peer Host(int port)
     {
         byte[] pfx; byte[] token;
-        var key = new RSACng(2048);
+        var key = RSA.Create(2048);
         var request = new CertificateRequest("CN=AlienTrilogyCoop", key,
             HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         using (var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-1), DateTimeOffset.UtcNow.AddDays(1)))
