@@ -41,6 +41,15 @@ public class CoopSecureTransportTests
         return joiner;
     }
 
+    // Joins a host and returns the joiner once both sides report the connection.
+    static Game Connect(Game host, int port)
+    {
+        var joiner = Join(port, Host(host, port));
+        Assert.StartsWith("102 ", Next(joiner));
+        Assert.StartsWith("102 ", Next(host));
+        return joiner;
+    }
+
     [Fact]
     public void StartExitsTwoWithoutArgumentsAndOneOnAnInvalidPort()
     {
@@ -78,10 +87,8 @@ public class CoopSecureTransportTests
     public void JoinConnectsAndRelaysBothWays()
     {
         using (var host = new Game("H||47103|", Environment.ProcessId))
-        using (var joiner = Join(47103, Host(host, 47103)))
+        using (var joiner = Connect(host, 47103))
         {
-            Assert.StartsWith("102 ", Next(joiner));
-            Assert.StartsWith("102 ", Next(host));
             host.Send("3 hello");
             Assert.Equal("3 hello", Next(joiner));
             joiner.Send("2 hi");
@@ -93,19 +100,15 @@ public class CoopSecureTransportTests
     public void RelayEndsOnAFrameOverItsRoleLimitOrOfAnUnknownLocalType()
     {
         using (var host = new Game("H||47104|", Environment.ProcessId))
-        using (var joiner = Join(47104, Host(host, 47104)))
+        using (var joiner = Connect(host, 47104))
         {
-            Assert.StartsWith("102 ", Next(joiner));
-            Assert.StartsWith("102 ", Next(host));
             joiner.Send("3 x");
             Assert.Equal("103 Secure connection failed: Co-op message exceeds role limit", Next(host));
             Assert.StartsWith("103 ", Next(joiner));
         }
         using (var host = new Game("H||47105|", Environment.ProcessId))
-        using (var joiner = Join(47105, Host(host, 47105)))
+        using (var joiner = Connect(host, 47105))
         {
-            Assert.StartsWith("102 ", Next(joiner));
-            Assert.StartsWith("102 ", Next(host));
             joiner.Send("7");
             Assert.Equal("103 Secure connection failed: Invalid local co-op frame", Next(joiner));
         }
