@@ -145,7 +145,7 @@ public class CoopSecureTransportTests
     [Fact]
     public void HelperExitsWhenItsParentHasEnded()
     {
-        using (var parent = Process.Start("sleep", "1"))
+        using (var parent = Process.Start("sleep", "3"))
         using (var host = new Game("H||47108|", parent.Id))
             Assert.Equal(0, Exit(host));
     }
