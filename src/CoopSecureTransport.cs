@@ -190,7 +190,7 @@ internal class CoopSecureTransport
                     }
                     Background(() =>
                     {
-                        SslStream handshake = null; Timer kill = null; bool ownsSocket = false;
+                        SslStream handshake = null; Timer kill = null; bool ownsSocket = false, won = false;
                         try
                         {
                             socket.NoDelay = true;
@@ -202,8 +202,9 @@ internal class CoopSecureTransport
                             handshake.AuthenticateAsServer(certificate, false, SslProtocols.Tls12, false);
                             if (!Equal(token, ReadExact(handshake, 32))) throw new AuthenticationException("Invalid invitation");
                             // Only the first client with a valid token wins. Later valid ones are
-                            // rejected as session full.
+                            // rejected as session full, unless the winner fails before handoff.
                             if (Interlocked.CompareExchange(ref winner, 1, 0) != 0) throw new IOException("Session full");
+                            won = true;
                             // The joiner waits for this byte before relaying.
                             handshake.WriteByte(1); handshake.Flush();
                             // The timer must go before handoff, or it would close the accepted
@@ -223,6 +224,7 @@ internal class CoopSecureTransport
                         {
                             if (kill != null) kill.Dispose();
                             if (!ownsSocket) { if (handshake != null) handshake.Dispose(); socket.Close(); }
+                            if (won && !ownsSocket) Interlocked.Exchange(ref winner, 0);
                             slots.Release();
                         }
                     });

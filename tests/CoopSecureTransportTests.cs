@@ -3,7 +3,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -124,7 +126,7 @@ public class CoopSecureTransportTests
     }
 
     [Fact]
-    public void HostRejectsAWrongTokenAndAFifthAttemptWithinAMinute()
+    public void HostRejectsAWrongTokenAndAFifthAttemptAndReopensWhenTheWinnerDrops()
     {
         using (var host = new Game("H||47107|", Environment.ProcessId))
         {
@@ -140,6 +142,26 @@ public class CoopSecureTransportTests
             using (var joiner = Join(47107, code))
                 Assert.StartsWith("103 Secure connection failed: ", Next(joiner));
         }
+        // A friend with the right token that drops at once. Its reset beats the acknowledgement on
+        // most tries, and then the host must still admit the next friend.
+        for (int port = 47110; port < 47120; port++)
+            using (var host = new Game("H||" + port + "|", Environment.ProcessId))
+            {
+                string code = Host(host, port);
+                using (var dropped = new TcpClient("127.0.0.1", port))
+                using (var tls = new SslStream(dropped.GetStream(), false, delegate { return true; }))
+                {
+                    tls.AuthenticateAsClient("AlienTrilogyCoop", null, SslProtocols.Tls12, false);
+                    dropped.LingerState = new LingerOption(true, 0);
+                    tls.Write(Convert.FromBase64String(code), 32, 32);
+                    dropped.Client.Close();
+                }
+                if (Next(host).StartsWith("102 ")) continue;
+                using (var joiner = Join(port, code))
+                    Assert.StartsWith("102 ", Next(joiner));
+                return;
+            }
+        Assert.Fail("every dropped friend was accepted before its reset arrived");
     }
 
     [Fact]
