@@ -15,10 +15,10 @@ using System.Threading.Tasks;
 internal class CoopSecureTransport
 {
     const uint Magic = 0x504f4341;
-    const int Maximum = 8 * 1024 * 1024;
+    const int MaximumFrameSize = 8 * 1024 * 1024;
     static readonly string tracePath = Environment.GetEnvironmentVariable("TRILOGY_COOP_TRACE") == "1" ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "coop_transport_debug_" + System.Diagnostics.Process.GetCurrentProcess().Id + ".log") : "";
     static readonly object traceLock = new object();
-    static readonly object pipeWrite = new object();
+    static readonly object pipeWriteLock = new object();
     static Stream pipe;
 
     static void Trace(string text)
@@ -71,7 +71,7 @@ internal class CoopSecureTransport
         uint size = BitConverter.ToUInt32(header, 8);
         // The size is checked before the body buffer is allocated, so one header can never request
         // more than 8 MiB.
-        if (magic != Magic || size > Maximum) throw new IOException("Invalid co-op frame");
+        if (magic != Magic || size > MaximumFrameSize) throw new IOException("Invalid co-op frame");
         if (remote)
         {
             if (type < 1 || type > 6) throw new IOException("Invalid co-op message type");
@@ -79,12 +79,12 @@ internal class CoopSecureTransport
             // the joiner receives it, type 2 up to 64 bytes only when the host receives it, type 1
             // up to 128 and type 4 up to 32. Everything else, including types 5 and 6, must be
             // empty. For example, type 2 arriving at the joiner gets limit 0.
-            uint limit = type == 3 && !host ? Maximum : type == 2 && host ? 64U : type == 1 ? 128U :
+            uint limit = type == 3 && !host ? MaximumFrameSize : type == 2 && host ? 64U : type == 1 ? 128U :
                 type == 4 ? 32U : 0U;
             if (size > limit) throw new IOException("Co-op message exceeds role limit");
         }
         Trace("read header " + stream.GetType().Name + " type=" + type + " size=" + size);
-        // The cast cannot overflow because size is at most Maximum here.
+        // The cast cannot overflow because size is at most MaximumFrameSize here.
         var bytes = ReadExact(stream, (int)size);
         Trace("read done " + stream.GetType().Name + " type=" + type);
         return new Frame{Type = type, Bytes = bytes};
@@ -107,7 +107,7 @@ internal class CoopSecureTransport
 
     static void Notify(uint type, string text)
     {
-        lock (pipeWrite) WriteFrame(pipe, type, Encoding.UTF8.GetBytes(text));
+        lock (pipeWriteLock) WriteFrame(pipe, type, Encoding.UTF8.GetBytes(text));
     }
 
     static bool Equal(byte[] a, byte[] b)
@@ -284,7 +284,7 @@ internal class CoopSecureTransport
                 Frame frame = ReadFrame(peer.Stream, true, host);
                 // The lock keeps this frame from interleaving with Notify frames written from
                 // accept threads.
-                lock (pipeWrite) WriteFrame(pipe, frame.Type, frame.Bytes);
+                lock (pipeWriteLock) WriteFrame(pipe, frame.Type, frame.Bytes);
             }
         });
         Task local = Background(() =>
